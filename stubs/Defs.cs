@@ -111,7 +111,8 @@ namespace Verse
 
         public static Type GetTypeInAnyAssembly(string name)
         {
-            return AllTypes.FirstOrDefault(t => t.FullName == name) ?? AllTypes.FirstOrDefault(t => t.Name == name && (t.Namespace == "Verse" || t.Namespace == "RimWorld" || t.Namespace == "Verse.AI"));
+            return AllTypes.FirstOrDefault(t => t.FullName == name) ?? AllTypes.FirstOrDefault(t => t.Name == name && (t.Namespace == "Verse" || t.Namespace == "RimWorld" || t.Namespace == "Verse.AI"))
+                ?? AllTypes.FirstOrDefault(t => t.Name == name);
         }
     }
 

@@ -34,13 +34,13 @@ namespace Verse
     {
         public static readonly List<DrawnWidget> Drawn = new List<DrawnWidget>();
         private static readonly List<(string label, float? y)> clicks = new List<(string, float?)>();
-        private static readonly Dictionary<float, string> typed = new Dictionary<float, string>();
+        private static readonly Dictionary<(float, float), string> typed = new Dictionary<(float, float), string>();
 
         /// <summary>Queues a click on the next button with this label (and, if given, at this y).</summary>
         public static void Click(string label, float? y = null) => clicks.Add((label, y));
 
-        /// <summary>Types text into the text field drawn at this y.</summary>
-        public static void Type(float y, string text) => typed[y] = text;
+        /// <summary>Types text into the text field drawn at this rect's place.</summary>
+        public static void Type(Rect field, string text) => typed[(field.x, field.y)] = text;
 
         public static void ClearInput()
         {
@@ -55,9 +55,9 @@ namespace Verse
 
         public static string TextField(Rect rect, string text)
         {
-            if (typed.TryGetValue(rect.y, out string newText))
+            if (typed.TryGetValue((rect.x, rect.y), out string newText))
             {
-                typed.Remove(rect.y);
+                typed.Remove((rect.x, rect.y));
                 text = newText;
             }
             Record("TextField", rect, text);
