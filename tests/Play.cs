@@ -54,9 +54,11 @@ namespace ChildhoodLearningGrowth.Tests
 
         public static void Frame() => Find.WindowStack.WindowStackOnGUI();
 
+        /// <summary>Clicks a button in one UI frame, then draws the next frame to show what followed.</summary>
         public static void Click(string label, float? y = null)
         {
             Widgets.Click(label, y);
+            Frame();
             Frame();
         }
 
@@ -64,11 +66,11 @@ namespace ChildhoodLearningGrowth.Tests
 
         public static string[] Labels => Widgets.Drawn.Where(w => w.kind == "Label").Select(w => w.text).ToArray();
 
-        /// <summary>Seeds Rand so that its next roll passes a chance this small.</summary>
-        public static void SeedToPass(float chance)
+        /// <summary>Seeds Rand so that its next roll falls between min and max.</summary>
+        public static void SeedNextRoll(float min, float max)
         {
             int seed = 0;
-            while (new Random(seed).NextDouble() >= chance)
+            while (new Random(seed).NextDouble() < min || new Random(seed).NextDouble() >= max)
                 seed++;
             Rand.Seed = seed;
         }
