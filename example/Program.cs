@@ -56,15 +56,18 @@ public static class Program
         children[2].jobs.StartJob(new Job(DefDatabase<JobDef>.GetNamed("NatureRunning")));
         Find.TickManager.DoTicks(3000);
 
-        Find.Selector.Select(watcher);
         Mouse.Position = new Vector2(5f, 5f);
-        Console.WriteLine("Gizmos of " + watcher.LabelShort + ":");
-        foreach (Gizmo gizmo in InspectGizmoGrid.DrawInspectGizmoGridFor(Find.Selector.selected))
-            Console.WriteLine("  " + gizmo.GetType().Name);
-        foreach (DrawnWidget widget in Widgets.Drawn)
-            Console.WriteLine("  " + widget);
-        foreach (string tip in TooltipHandler.Tips)
-            Console.WriteLine("  Tooltip: " + tip.Replace("\n", "\n           "));
+        foreach (Pawn child in children)
+        {
+            Find.Selector.ClearSelection();
+            Find.Selector.Select(child);
+            Console.WriteLine("Gizmos of " + child.LabelShort + ": " + string.Join(", ",
+                InspectGizmoGrid.DrawInspectGizmoGridFor(Find.Selector.selected).Select(g => g.GetType().Name)));
+            foreach (DrawnWidget widget in Widgets.Drawn)
+                Console.WriteLine("  " + widget);
+            foreach (string tip in TooltipHandler.Tips)
+                Console.WriteLine("  Tooltip: " + tip.Replace("\n", "\n           "));
+        }
 
         watcher.ageTracker.growthPoints = 70f;
         watcher.ageTracker.AgeBiologicalTicks = 7 * Pawn_AgeTracker.TicksPerYear - 1;
@@ -81,7 +84,7 @@ public static class Program
             Console.WriteLine("  " + dialog.curNode.text.RawText.Replace("\n", "\n  "));
             foreach (DrawnWidget option in Widgets.Drawn.Where(w => w.kind == "Button"))
                 Console.WriteLine("  [" + (option.active ? "x" : " ") + "] " + option.text);
-            DrawnWidget choice = Widgets.Drawn.First(w => w.kind == "Button" && w.active);
+            DrawnWidget choice = Widgets.Drawn.First(w => w.kind == "Button" && w.active && w.text != "Jump to location");
             Widgets.Click(choice.text);
             Find.WindowStack.WindowStackOnGUI();
             dialog.Close();
