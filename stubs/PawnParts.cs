@@ -289,7 +289,7 @@ namespace RimWorld
         public static Passion IncrementPassion(this Passion passion) => passion == Passion.None ? Passion.Minor : Passion.Major;
     }
 
-    public class SkillRecord : IExposable
+    public class SkillRecord
     {
         public const int MaxLevel = 20;
         public const float XpPerLevel = 1000f;
@@ -319,8 +319,6 @@ namespace RimWorld
                 levelInt++;
             }
         }
-
-        public void ExposeData() { }
     }
 
     public class Pawn_SkillTracker
@@ -447,15 +445,13 @@ namespace RimWorld
         public bool Matches(Trait trait) => trait.def == def && (degree == null || degree == trait.Degree);
     }
 
-    public class Trait : IExposable
+    public class Trait
     {
         public TraitDef def;
         public Pawn pawn;
         public Gene sourceGene;
         private int degree;
         private bool scenForced;
-
-        public Trait() { }
 
         public Trait(TraitDef def, int degree = 0, bool forced = false)
         {
@@ -469,12 +465,6 @@ namespace RimWorld
         public TraitDegreeData CurrentData => def.DataAtDegree(degree);
         public string Label => CurrentData?.label ?? def.label;
         public string LabelCap => Label.CapitalizeFirst();
-
-        public void ExposeData()
-        {
-            Scribe_Defs.Look(ref def, "def");
-            Scribe_Values.Look(ref degree, "degree");
-        }
     }
 
     public class TraitSet
@@ -549,17 +539,13 @@ namespace RimWorld
         }
     }
 
-    public class NeedDef : Def
-    {
-        public Type needClass;
-    }
+    public class NeedDef : Def { }
 
     public abstract class Need
     {
         public const int NeedIntervalTicks = 150;
 
         protected Pawn pawn;
-        public NeedDef def;
         public float CurLevel = 0.5f;
 
         public Need(Pawn pawn) { this.pawn = pawn; }

@@ -57,7 +57,6 @@ namespace Verse
         public string ThingID => (def?.defName ?? "Thing") + thingIDNumber;
         public virtual string LabelShort => def?.label ?? ThingID;
         public Map MapHeld => Map;
-        public bool Spawned => Map != null;
         public bool Destroyed => destroyed;
 
         public virtual void Tick() { }
