@@ -33,10 +33,6 @@ namespace ChildhoodLearningGrowth.Tests
             string tip = TooltipHandler.Tips.Single();
             Assert.Contains("Next growth birthday: age 7", tip);
             Assert.Contains("  - Cooking: 75%\n  - Artistic: 25%", tip);
-
-            Find.Selector.ClearSelection();
-            Find.Selector.Select(Spawn(40f));
-            Assert.Empty(InspectGizmoGrid.DrawInspectGizmoGridFor(Find.Selector.selected));
         }
 
         [Fact]

@@ -48,6 +48,9 @@ namespace ChildhoodLearningGrowth.Tests
 
             PassBirthday(child, 8);
             Assert.Equal(2, Find.LetterStack.letters.Count);
+            Pawn young = Spawn(3f);
+            PassBirthday(young, 4);
+            Assert.Equal(new[] { 4 }, Record(young).settledAges);
         }
 
         [Fact]
@@ -66,8 +69,10 @@ namespace ChildhoodLearningGrowth.Tests
                 "+ Jump to location",
                 "+ Postpone",
             }, Options);
+            OpenRatingLetter(child);
             float cookingXp = child.skills.GetSkill(SkillDefOf.Cooking).xpSinceLastLevel + 1000f * child.skills.GetSkill(SkillDefOf.Cooking).levelInt;
             Click("Gain about 2100 XP in Cooking and Artistic");
+            Click("Gain about 2100 XP in Cooking and Artistic"); // from the second dialog, still open after the choice
             Assert.Equal(cookingXp + 1400f, child.skills.GetSkill(SkillDefOf.Cooking).xpSinceLastLevel + 1000f * child.skills.GetSkill(SkillDefOf.Cooking).levelInt, 0);
             Assert.Equal("Growth tier 3 bonus: 2100 XP in Cooking and Artistic.", Messages.Live.Single().text);
             Assert.Empty(Find.LetterStack.letters.OfType<ChoiceLetter_ChildLearningGrowthRating>());
@@ -156,7 +161,7 @@ namespace ChildhoodLearningGrowth.Tests
         public void SettledTraitsKeepToTheStageAndSexualityComesOnlyAtThirteen()
         {
             NewGame();
-            ChildLearningMod.Settings.SetManualStage("TooSmart", ChildAgeStage.Forbidden);
+            ChildLearningMod.Settings.SetManualStage("Pyromaniac", ChildAgeStage.Forbidden);
             int oriented10 = 0, oriented13 = 0;
             for (int i = 0; i < 30; i++)
             {
@@ -172,7 +177,7 @@ namespace ChildhoodLearningGrowth.Tests
             }
             Assert.Equal(0, oriented10);
             Assert.InRange(oriented13, 1, 29);
-            Assert.DoesNotContain(Find.Maps[0].mapPawns.AllPawnsSpawned.SelectMany(p => p.story.traits.allTraits), t => t.def.defName == "TooSmart");
+            Assert.DoesNotContain(Find.Maps[0].mapPawns.AllPawnsSpawned.SelectMany(p => p.story.traits.allTraits), t => t.def.defName == "Pyromaniac");
         }
 
         [Fact]

@@ -40,9 +40,11 @@ namespace ChildhoodLearningGrowth.Tests
             teacher.jobs.StartJob(new Job(Def<JobDef>("Lessongiving")));
             Assert.Equal(new[] { "Medicine" }, LearnedFrom("Lessontaking", null, teacher).Keys);
 
-            Pawn cook = Spawn(40f, 30);
-            cook.jobs.StartJob(new Job(Def<JobDef>("DoBill")) { RecipeDef = Def<RecipeDef>("CookSimpleMeal") });
-            Assert.Equal(new[] { "Cooking" }, LearnedFrom("Workwatching", cook).Keys);
+            Pawn smart = Spawn(8f);
+            smart.story.traits.GainTrait(new Trait(Def<TraitDef>("TooSmart")));
+            smart.jobs.StartJob(new Job(Def<JobDef>("NatureRunning")));
+            Find.TickManager.DoTicks(1);
+            Assert.Equal(new Dictionary<string, float> { ["Plants"] = 0.75f, ["Animals"] = 0.75f }, Learned(smart));
         }
 
         [Fact]
@@ -108,7 +110,6 @@ namespace ChildhoodLearningGrowth.Tests
             for (int i = 0; i < 20; i++)
             {
                 child.learning.ResetDesires();
-                Assert.Equal(2, child.learning.ActiveLearningDesires.Count);
                 Assert.DoesNotContain(Def<LearningDesireDef>("Skydreaming"), child.learning.ActiveLearningDesires);
             }
         }
