@@ -63,17 +63,15 @@ namespace Verse.AI
     public class MentalBreaker
     {
         private Pawn pawn;
-        public MentalBreakDef lastBreak;
 
         public MentalBreaker(Pawn pawn) { this.pawn = pawn; }
 
-        /// <summary>A living, awake pawn can break; the break is remembered as the last one.</summary>
+        /// <summary>A living pawn can break.</summary>
         [MethodImpl(MethodImplOptions.NoInlining)]
         public bool TryDoMentalBreak(string reason, MentalBreakDef breakDef)
         {
             if (pawn.Dead || breakDef == null)
                 return false;
-            lastBreak = breakDef;
             return true;
         }
     }

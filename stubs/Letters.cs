@@ -14,13 +14,9 @@ namespace Verse
 
     public abstract class Letter : IExposable
     {
-        private static int nextId = 1;
-
         public LetterDef def;
         public TaggedString label;
         public LookTargets lookTargets;
-        public int ID = nextId++;
-        public int arrivalTick;
 
         public virtual TaggedString Label { get => label; set => label = value; }
         public virtual bool CanShowInLetterStack => true;
@@ -29,8 +25,6 @@ namespace Verse
         public virtual void ExposeData()
         {
             Scribe_Defs.Look(ref def, "def");
-            Scribe_Values.Look(ref ID, "ID");
-            Scribe_Values.Look(ref arrivalTick, "arrivalTick");
             string raw = label.RawText;
             Scribe_Values.Look(ref raw, "label");
             label = raw;
@@ -48,11 +42,7 @@ namespace Verse
             ReceiveLetter(LetterMaker.MakeLetter(label, text, textLetterDef, lookTargets));
 
         [MethodImpl(MethodImplOptions.NoInlining)]
-        public void ReceiveLetter(Letter let, string debugInfo = null, int delayTicks = 0, bool playSound = true)
-        {
-            let.arrivalTick = (Current.Game?.tickManager.TicksGame ?? 0) + delayTicks;
-            letters.Add(let);
-        }
+        public void ReceiveLetter(Letter let, string debugInfo = null, int delayTicks = 0, bool playSound = true) => letters.Add(let);
 
         public void RemoveLetter(Letter let) => letters.Remove(let);
 

@@ -15,9 +15,8 @@ namespace Verse
         public readonly string RootDir;
         public readonly List<Assembly> assemblies;
         public string Name;
-        public string PackageId;
 
-        /// <summary>A mod folder; its name and packageId come from About/About.xml.</summary>
+        /// <summary>A mod folder; its name comes from About/About.xml.</summary>
         public ModContentPack(string rootDir, params Assembly[] assemblies)
         {
             RootDir = Path.GetFullPath(rootDir);
@@ -27,10 +26,8 @@ namespace Verse
             {
                 XElement root = XDocument.Load(about).Root;
                 Name = root.Element("name")?.Value;
-                PackageId = root.Element("packageId")?.Value;
             }
             Name = Name ?? Path.GetFileName(RootDir);
-            PackageId = PackageId ?? Name;
         }
 
         public string FolderName => Path.GetFileName(RootDir);

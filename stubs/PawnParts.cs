@@ -258,7 +258,7 @@ namespace RimWorld
     [Flags]
     public enum WorkTags
     {
-        None = 0, ManualDumb = 1, ManualSkilled = 2, Violent = 4, Caring = 8, Social = 16, Intellectual = 32,
+        None = 0, Violent = 4, Caring = 8, Social = 16, Intellectual = 32,
         Animals = 64, Artistic = 128, Crafting = 256, Cooking = 512, Mining = 1024, PlantWork = 2048, Constructing = 4096,
     }
 

@@ -194,11 +194,9 @@ namespace Verse
     public static class Log
     {
         public static readonly List<string> Messages = new List<string>();
-        public static readonly List<string> Warnings = new List<string>();
-        public static readonly List<string> Errors = new List<string>();
 
         public static void Message(string text) => Messages.Add(text);
-        public static void Warning(string text) => Warnings.Add(text);
-        public static void Error(string text) => Errors.Add(text);
+        public static void Warning(string text) => Console.Error.WriteLine(text);
+        public static void Error(string text) => Console.Error.WriteLine(text);
     }
 }

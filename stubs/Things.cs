@@ -52,26 +52,17 @@ namespace Verse
         public int thingIDNumber = nextId++;
         public IntVec3 Position;
         public Map Map;
-        private bool destroyed;
 
         public string ThingID => (def?.defName ?? "Thing") + thingIDNumber;
         public virtual string LabelShort => def?.label ?? ThingID;
         public Map MapHeld => Map;
-        public bool Destroyed => destroyed;
 
         public virtual void Tick() { }
-
-        public virtual void Destroy()
-        {
-            destroyed = true;
-            Map?.things.Remove(this);
-            Map = null;
-        }
     }
 
     public static class ThingUtility
     {
-        public static bool DestroyedOrNull(this Thing thing) => thing == null || thing.Destroyed;
+        public static bool DestroyedOrNull(this Thing thing) => thing == null;
     }
 
     public class Map

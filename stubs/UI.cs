@@ -9,7 +9,7 @@ using UnityEngine;
 
 namespace Verse
 {
-    public enum GameFont { Tiny, Small, Medium }
+    public enum GameFont { Tiny, Small }
 
     public static class Text
     {
@@ -25,7 +25,6 @@ namespace Verse
         public string text;
         public Rect rect;
         public bool active = true;
-        public float fillPercent;
 
         public override string ToString() => kind + ": " + text;
     }
@@ -75,7 +74,7 @@ namespace Verse
         }
 
         public static void FillableBar(Rect rect, float fillPercent, Texture2D fillTex, Texture2D bgTex, bool doBorder) =>
-            Drawn.Add(new DrawnWidget { kind = "FillableBar", rect = rect, fillPercent = fillPercent });
+            Drawn.Add(new DrawnWidget { kind = "FillableBar", rect = rect });
 
         public static void DrawWindowBackground(Rect rect) { }
 
@@ -309,14 +308,13 @@ namespace Verse
         }
     }
 
-    public enum GizmoState { Clear, Mouseover, Interacted }
+    public enum GizmoState { Clear }
 
     public struct GizmoRenderParms { }
 
     public struct GizmoResult
     {
-        public GizmoState State;
-        public GizmoResult(GizmoState state) { State = state; }
+        public GizmoResult(GizmoState state) { }
     }
 
     public abstract class Gizmo

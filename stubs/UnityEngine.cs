@@ -20,7 +20,7 @@ namespace UnityEngine
         public Color color;
     }
 
-    public enum TextAnchor { UpperLeft, UpperCenter, MiddleLeft, MiddleCenter }
+    public enum TextAnchor { UpperLeft, MiddleLeft, MiddleCenter }
 
     public struct Rect
     {
@@ -40,6 +40,5 @@ namespace UnityEngine
         public static float Max(float a, float b) => Math.Max(a, b);
         public static int RoundToInt(float f) => (int)Math.Round(f, MidpointRounding.AwayFromZero);
         public static int FloorToInt(float f) => (int)Math.Floor(f);
-        public static float Clamp01(float f) => Math.Max(0f, Math.Min(1f, f));
     }
 }
