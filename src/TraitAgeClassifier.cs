@@ -685,8 +685,9 @@ namespace ChildhoodLearningGrowth
         }
 
         /// <summary>
-        /// Reads every ChildTraitAgeSetDef entry into XmlStages, skipping empty sets and null
-        /// traits. A trait listed twice keeps the stage from the set processed last.
+        /// Reads every ChildTraitAgeSetDef entry into XmlStages, skipping empty sets, null traits
+        /// and Automatic entries, which leave the trait to automatic scoring. A trait listed twice
+        /// keeps the stage from the set processed last.
         /// </summary>
         private static void LoadXmlStages()
         {
@@ -700,7 +701,7 @@ namespace ChildhoodLearningGrowth
 
                 foreach (ChildTraitAgeEntry entry in setDef.entries)
                 {
-                    if (entry?.trait != null)
+                    if (entry?.trait != null && entry.stage != ChildAgeStage.Automatic)
                     {
                         XmlStages[entry.trait] = entry.stage;
                     }
