@@ -120,7 +120,7 @@ namespace ChildhoodLearningGrowth
 
             // Hands 10 to the inspiration growth routine. No message is shown here, only the dust
             // puff.
-            GrowthSettlementUtility.AddGrowthPointsFromInspiration(child, 10f);
+            GrowthSettlementUtility.AddGrowthPointsFromInspiration(child, PersonalityShockUtility.InspirationGrowthPoints);
             DebugActionsUtility.DustPuffFrom(child);
         }
 

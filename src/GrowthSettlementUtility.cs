@@ -592,7 +592,7 @@ public static class GrowthSettlementUtility
         {
             return 0.2f;
         }
-        return 0.25f;
+        return ExtraPassionMinShare;
     }
 
     /// <summary>
@@ -609,7 +609,7 @@ public static class GrowthSettlementUtility
         {
             return 0.3f;
         }
-        return 0.35f;
+        return ExtraTraitMinShare;
     }
 
     /// <summary>

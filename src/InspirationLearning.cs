@@ -46,7 +46,7 @@ namespace ChildhoodLearningGrowth
 		{
 			if (__result)
 			{
-				GrowthSettlementUtility.AddGrowthPointsFromInspiration(__instance.pawn, 10f);
+				GrowthSettlementUtility.AddGrowthPointsFromInspiration(__instance.pawn, PersonalityShockUtility.InspirationGrowthPoints);
 			}
 		}
 	}
@@ -64,7 +64,7 @@ namespace ChildhoodLearningGrowth
 			Pawn pawn = PawnField?.GetValue(__instance) as Pawn;
 			// An extreme break pushes twice as hard (0.01) as a break of any other intensity
 			// (0.005).
-			float pressure = breakDef.intensity == MentalBreakIntensity.Extreme ? 0.01f : 0.005f;
+			float pressure = breakDef.intensity == MentalBreakIntensity.Extreme ? 0.01f : PersonalityShockUtility.MentalBreakChance;
 			PersonalityShockUtility.TryPersonalityShift(pawn, "ALRIVIK_ShockReasonMentalBreak".TranslateSafe(), pressure);
 		}
 

@@ -30,7 +30,7 @@ namespace ChildhoodLearningGrowth
 
 			if (PersonalityShockUtility.IsMeaningfulMissingPart(hediff))
 			{
-				PersonalityShockUtility.TryPersonalityShift(pawn, "ALRIVIK_ShockReasonMissingPart".TranslateSafe(), 0.01f);
+				PersonalityShockUtility.TryPersonalityShift(pawn, "ALRIVIK_ShockReasonMissingPart".TranslateSafe(), PersonalityShockUtility.MissingPartChance);
 			}
 
 			PersonalityShockUtility.TryMajorIllnessPersonalityShiftOnce(pawn, hediff);
