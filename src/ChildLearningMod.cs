@@ -95,7 +95,7 @@ namespace ChildhoodLearningGrowth
                 List<FloatMenuOption> options = new List<FloatMenuOption>();
                 // Offers every ChildAgeStage value, Automatic and Forbidden included. The copy in
                 // captured gives each option's closure its own stage.
-                foreach (ChildAgeStage stage in (ChildAgeStage[])Enum.GetValues(typeof(ChildAgeStage)))
+                foreach (ChildAgeStage stage in Enum.GetValues(typeof(ChildAgeStage)))
                 {
                     ChildAgeStage captured = stage;
                     options.Add(new FloatMenuOption(captured.Label(), () => stageFilter = captured));
@@ -135,7 +135,7 @@ namespace ChildhoodLearningGrowth
             if (Widgets.ButtonText(buttonRect, buttonLabel))
             {
                 List<FloatMenuOption> options = new List<FloatMenuOption>();
-                foreach (ChildAgeStage stage in (ChildAgeStage[])Enum.GetValues(typeof(ChildAgeStage)))
+                foreach (ChildAgeStage stage in Enum.GetValues(typeof(ChildAgeStage)))
                 {
                     ChildAgeStage captured = stage;
                     options.Add(new FloatMenuOption(captured.Label(), () =>

@@ -135,7 +135,7 @@ public static class GrowthSettlementUtility
         {
             return granted;
         }
-        foreach (KeyValuePair<SkillDef, float> item in record.SkillValues().OrderByDescending((KeyValuePair<SkillDef, float> p) => p.Value))
+        foreach (KeyValuePair<SkillDef, float> item in record.SkillValues().OrderByDescending(p => p.Value))
         {
             if (granted.Count >= count)
             {
@@ -157,8 +157,7 @@ public static class GrowthSettlementUtility
     /// </summary>
     public static bool HasAnyGrowthRatingChoice(Pawn pawn, IEnumerable<KeyValuePair<SkillDef, float>> tendencies, ChildAgeStage stage, int growthTier, float growthPoints)
     {
-        string reason;
-        return IsGrowthRatingChoiceAvailable(pawn, tendencies, stage, growthTier, growthPoints, GrowthRatingBonusKind.SkillXp, out reason) || IsGrowthRatingChoiceAvailable(pawn, tendencies, stage, growthTier, growthPoints, GrowthRatingBonusKind.ExtraPassion, out reason) || IsGrowthRatingChoiceAvailable(pawn, tendencies, stage, growthTier, growthPoints, GrowthRatingBonusKind.ExtraTrait, out reason) || IsGrowthRatingChoiceAvailable(pawn, tendencies, stage, growthTier, growthPoints, GrowthRatingBonusKind.RemoveTrait, out reason);
+        return IsGrowthRatingChoiceAvailable(pawn, tendencies, stage, growthTier, growthPoints, GrowthRatingBonusKind.SkillXp, out _) || IsGrowthRatingChoiceAvailable(pawn, tendencies, stage, growthTier, growthPoints, GrowthRatingBonusKind.ExtraPassion, out _) || IsGrowthRatingChoiceAvailable(pawn, tendencies, stage, growthTier, growthPoints, GrowthRatingBonusKind.ExtraTrait, out _) || IsGrowthRatingChoiceAvailable(pawn, tendencies, stage, growthTier, growthPoints, GrowthRatingBonusKind.RemoveTrait, out _);
     }
 
     /// <summary>
@@ -265,7 +264,7 @@ public static class GrowthSettlementUtility
     /// </summary>
     public static List<SkillDef> SkillXpPreview(Pawn pawn, IEnumerable<KeyValuePair<SkillDef, float>> tendencies)
     {
-        return SkillXpTargets(pawn, ValidEntries(tendencies)).Select((KeyValuePair<SkillDef, float> p) => p.Key).ToList();
+        return SkillXpTargets(pawn, ValidEntries(tendencies)).Select(p => p.Key).ToList();
     }
 
     /// <summary>
@@ -333,8 +332,7 @@ public static class GrowthSettlementUtility
     /// </summary>
     public static GrowthRatingBonus ApplyGrowthRatingChoice(Pawn pawn, IEnumerable<KeyValuePair<SkillDef, float>> tendencies, ChildAgeStage stage, int growthTier, float growthPoints, GrowthRatingBonusKind kind)
     {
-        string reason;
-        if (!IsGrowthRatingChoiceAvailable(pawn, tendencies, stage, growthTier, growthPoints, kind, out reason))
+        if (!IsGrowthRatingChoiceAvailable(pawn, tendencies, stage, growthTier, growthPoints, kind, out _))
         {
             return GrowthRatingBonus.None(growthTier);
         }
@@ -471,12 +469,12 @@ public static class GrowthSettlementUtility
         {
             return GrowthRatingBonus.None(growthTier);
         }
-        float total = targets.Sum((KeyValuePair<SkillDef, float> p) => p.Value);
+        float total = targets.Sum(p => p.Value);
         List<SkillDef> skills = new List<SkillDef>();
         foreach (KeyValuePair<SkillDef, float> target in targets)
         {
             // If the total is not positive, the XP is split equally among the targets.
-            float share = total > 0f ? target.Value / total : 1f / (float)targets.Count;
+            float share = total > 0f ? target.Value / total : 1f / targets.Count;
             // direct: true passes the XP straight to Learn as a direct gain.
             pawn.skills.GetSkill(target.Key).Learn(xp * share, direct: true);
             skills.Add(target.Key);
@@ -539,13 +537,13 @@ public static class GrowthSettlementUtility
         {
             return skills;
         }
-        float total = tendencies.Sum((KeyValuePair<SkillDef, float> p) => p.Value);
+        float total = tendencies.Sum(p => p.Value);
         if (total <= 0f)
         {
             return skills;
         }
         float minShare = RequiredPassionShare(growthTier);
-        foreach (KeyValuePair<SkillDef, float> item in tendencies.OrderByDescending((KeyValuePair<SkillDef, float> p) => p.Value))
+        foreach (KeyValuePair<SkillDef, float> item in tendencies.OrderByDescending(p => p.Value))
         {
             if (item.Value / total < minShare)
             {
@@ -566,12 +564,12 @@ public static class GrowthSettlementUtility
         {
             return false;
         }
-        float total = tendencies.Sum((KeyValuePair<SkillDef, float> p) => p.Value);
+        float total = tendencies.Sum(p => p.Value);
         if (total <= 0f)
         {
             return false;
         }
-        return tendencies.Any((KeyValuePair<SkillDef, float> p) => p.Value / total >= minShare);
+        return tendencies.Any(p => p.Value / total >= minShare);
     }
 
     /// <summary>
@@ -641,7 +639,7 @@ public static class GrowthSettlementUtility
         return (from p in tendencies
             where p.Key != null && p.Value > 0f
             group p by p.Key into g
-            select new KeyValuePair<SkillDef, float>(g.Key, g.Sum((KeyValuePair<SkillDef, float> p) => p.Value)) into p
+            select new KeyValuePair<SkillDef, float>(g.Key, g.Sum(p => p.Value)) into p
             where p.Value > 0f
             select p).ToList();
     }
@@ -725,7 +723,7 @@ public static class GrowthSettlementUtility
         TaggedString text = "ALRIVIK_GrowthLetterText".Translate(pawn.Named("PAWN"), birthdayAge.Named("AGE"), ChildAgeStageUtility.Label(stage).Named("STAGE"));
         if (!passions.NullOrEmpty())
         {
-            text += "\n\n" + "ALRIVIK_GrowthLetterPassions".Translate(passions.Select((SkillDef s) => s.LabelCap.Resolve()).ToCommaList(useAnd: true).Named("SKILLS"));
+            text += "\n\n" + "ALRIVIK_GrowthLetterPassions".Translate(passions.Select(s => s.LabelCap.Resolve()).ToCommaList(useAnd: true).Named("SKILLS"));
         }
         if (trait != null)
         {
@@ -826,7 +824,7 @@ public static class GrowthSettlementUtility
             {
                 case GrowthRatingBonusKind.SkillXp:
                     // XP is rounded for display, and a missing skill list shows as an empty list.
-                    return "ALRIVIK_GrowthLetterRatingXp".Translate(tier.Named("TIER"), UnityEngine.Mathf.RoundToInt(xp).Named("XP"), (skills ?? new List<SkillDef>()).Select((SkillDef s) => s.LabelCap.Resolve()).ToCommaList(useAnd: true).Named("SKILLS"));
+                    return "ALRIVIK_GrowthLetterRatingXp".Translate(tier.Named("TIER"), UnityEngine.Mathf.RoundToInt(xp).Named("XP"), (skills ?? new List<SkillDef>()).Select(s => s.LabelCap.Resolve()).ToCommaList(useAnd: true).Named("SKILLS"));
                 case GrowthRatingBonusKind.ExtraPassion:
                     return "ALRIVIK_GrowthLetterRatingPassion".Translate(tier.Named("TIER"), skills[0].LabelCap.Named("SKILL"));
                 case GrowthRatingBonusKind.ExtraTrait:

@@ -117,25 +117,24 @@ namespace ChildhoodLearningGrowth
 			barRect.yMin += 2f;
 			barRect.yMax -= 2f;
 			Widgets.FillableBar(barRect, child.ageTracker.PercentToNextGrowthTier, FillTex, EmptyBarTex, true);
-			string label2;
+			string pointsLabel;
 			if (child.ageTracker.AtMaxGrowthTier)
 			{
 				// At the top tier the text shows the last tier's requirement on both sides instead
 				// of the current points.
 				float maxPoints = GrowthUtility.GrowthTiers[GrowthUtility.GrowthTiers.Length - 1].pointsRequirement;
-				label2 = maxPoints + " / " + maxPoints;
+				pointsLabel = maxPoints + " / " + maxPoints;
 			}
 			else
 			{
 				string current = Mathf.FloorToInt(child.ageTracker.growthPoints).ToString();
-				string divider = " / ";
 				// Below the top tier, the divisor is the requirement of the tier after the current
 				// one.
 				float nextRequirement = GrowthUtility.GrowthTiers[child.ageTracker.GrowthTier + 1].pointsRequirement;
-				label2 = current + divider + nextRequirement;
+				pointsLabel = current + " / " + nextRequirement;
 			}
 			Text.Anchor = TextAnchor.MiddleCenter;
-			Widgets.Label(barRect, GenText.Truncate(label2, barRect.width));
+			Widgets.Label(barRect, GenText.Truncate(pointsLabel, barRect.width));
 			Text.Anchor = TextAnchor.UpperLeft;
 		}
 

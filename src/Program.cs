@@ -81,8 +81,7 @@ namespace ChildhoodLearningGrowth
     {
         public static string TranslateSafe(this string key)
         {
-            var t = Verse.Translator.Translate(key);
-            var resolved = t.Resolve();
+            var resolved = Verse.Translator.Translate(key).Resolve();
             return resolved == key ? key : resolved;
         }
     }

@@ -91,7 +91,7 @@ namespace ChildhoodLearningGrowth
                 }
 
                 string packageName = trait.modContentPack?.Name ?? TranslationUtility.TranslateSafe("ALRIVIK_SourceCore");
-                if (!sourceLower.NullOrEmpty() && packageName.ToLowerInvariant().Contains(sourceLower) == false)
+                if (!sourceLower.NullOrEmpty() && !packageName.ToLowerInvariant().Contains(sourceLower))
                 {
                     continue;
                 }
